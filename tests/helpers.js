@@ -74,10 +74,11 @@ function nsRequest(ns, url, body) {
 }
 
 // Headless Chromium for the page; in a namespace through a wrapper, since Playwright's pipe crosses it.
-function launchBrowser(ns) {
+// The wrapper goes in the namespace's launcher's folder, which its stop() removes.
+function launchBrowser(ns, dir) {
   let executablePath = '/usr/bin/chromium';
   if (ns) {
-    executablePath = path.join(fs.mkdtempSync(path.join(os.tmpdir(), 'yijian-')), 'chromium');
+    executablePath = path.join(dir, 'chromium');
     fs.writeFileSync(executablePath, `#!/bin/sh\nexec ip netns exec ${ns} /usr/bin/chromium "$@"\n`, { mode: 0o755 });
   }
   return chromium.launch({ executablePath, args: ['--disable-gpu'] });

@@ -96,8 +96,9 @@ test('LAN play between two launchers: host, join and moves both ways', async t =
     ns.remove();
   });
   for (const name of [ns.a, ns.b]) {
-    launchers.push(await startLauncher({ ns: name }));
-    browsers.push(await launchBrowser(name));
+    const launcher = await startLauncher({ ns: name });
+    launchers.push(launcher);
+    browsers.push(await launchBrowser(name, launcher.dir));
   }
   const a = await openPage(launchers[0].url, browsers[0]);
   const b = await openPage(launchers[1].url, browsers[1]);
