@@ -156,16 +156,18 @@ function play(move) {
   game.board[from] = null;
   game.turn = game.turn === 'w' ? 'b' : 'w';
   // A side with no legal move has lost, whether it is mated or stalemated.
-  if (!legalMoves(game).length) game.winner = game.turn === 'w' ? 'b' : 'w';
+  const replies = legalMoves(game);
+  if (!replies.length) game.winner = game.turn === 'w' ? 'b' : 'w';
   selected = -1;
   recordAdd(move);
   render();
   if (mode === 'lan' && lanSide && game.turn !== lanSide) lanSendMove(move);
-  if (mode === 'ai' && game.turn === 'b' && !game.winner) askAI();
+  if (mode === 'ai' && game.turn === 'b' && !game.winner) askAI(replies);
   return true;
 }
 
-function askAI() {
+/* Asks the engine for black's reply, of the legal moves `replies`. */
+function askAI(replies) {
   if (!worker) {
     worker = new Worker('ai-worker-bootstrap.js');
     worker.onmessage = event => {
@@ -179,7 +181,7 @@ function askAI() {
   render();
   const level = AI_LEVELS[document.getElementById('level').value];
   worker.postMessage('position fen ' + toFen(game));
-  worker.postMessage('go ' + level.go + ' searchmoves ' + legalMoves(game).join(' '));
+  worker.postMessage('go ' + level.go + ' searchmoves ' + replies.join(' '));
 }
 
 function takesClicks() {
