@@ -29,6 +29,7 @@ internal static class Launcher
     private static readonly Dictionary<string, LanRoom> lanRooms =
         new Dictionary<string, LanRoom>(StringComparer.Ordinal);
     private static readonly List<LanBlob> lanBlobs = new List<LanBlob>();
+    private static int lanBlobsDropped;
     private static volatile UdpClient lanSocket;
     private static volatile string lanAnnounceId;
     private static volatile string lanAnnounceName = string.Empty;
@@ -933,8 +934,13 @@ internal static class Launcher
                     // than the packet's source port, because announcements are always sent to
                     // LanPort.
                     LanRememberRoom(parts[1], parts[2], remote.Address.ToString(), LanPort);
-                    // Reply directly so the announcing peer learns this room too.
-                    LanReplyAnnounce(remote);
+                    // Reply directly so the announcing peer learns this room too. A reply has a
+                    // fourth field and is not answered, or two hosting peers would answer each
+                    // other without end.
+                    if (parts.Length == 3)
+                    {
+                        LanReplyAnnounce(remote);
+                    }
                 }
             }
             else if (text.StartsWith(LanBlobPrefix, StringComparison.Ordinal))
@@ -982,11 +988,12 @@ internal static class Launcher
         lock (lanLock)
         {
             // Caps memory at 2000 blobs by discarding the oldest 1000 in one step, rather than
-            // trimming one at a time on every add. Indices of the remaining blobs shift down by
-            // 1000 when this happens.
+            // trimming one at a time on every add. The inbox cursor counts the discarded ones, so
+            // a page's cursor still points at the same blob afterwards.
             if (lanBlobs.Count >= 2000)
             {
                 lanBlobs.RemoveRange(0, 1000);
+                lanBlobsDropped += 1000;
             }
             lanBlobs.Add(new LanBlob { Ip = ip, Port = port, Json = json });
         }
@@ -1016,7 +1023,7 @@ internal static class Launcher
             return;
         }
         byte[] bytes = Encoding.UTF8.GetBytes(
-            LanAnnouncePrefix + id + "\t" + (lanAnnounceName ?? string.Empty));
+            LanAnnouncePrefix + id + "\t" + (lanAnnounceName ?? string.Empty) + "\treply");
         try { udp.Send(bytes, bytes.Length, new IPEndPoint(remote.Address, LanPort)); }
         catch { }
     }
@@ -1196,15 +1203,15 @@ internal static class Launcher
                 // Returns as soon as there is anything past the cursor, when no wait was asked
                 // for, or when the deadline passes. Otherwise it polls every 40 ms outside the
                 // lock, so receivers can keep adding blobs while a request is waiting.
-                if (count > since || waitMs <= 0 || DateTime.UtcNow >= deadline)
+                if (lanBlobsDropped + count > since || waitMs <= 0 || DateTime.UtcNow >= deadline)
                 {
-                    // The cursor is clamped into 0..count, so a negative or too-large "since"
-                    // yields an empty or full list instead of an index error.
-                    int start = Math.Max(0, Math.Min(since, count));
+                    // The cursor is clamped into the blobs still held, so a too-small or too-large
+                    // "since" yields a full or empty list instead of an index error.
+                    int start = Math.Max(0, Math.Min(since - lanBlobsDropped, count));
                     StringBuilder builder = new StringBuilder();
-                    // The returned cursor is the list length at this moment; the caller passes it
-                    // back as "since" to get only newer blobs.
-                    builder.Append("{\"cursor\":").Append(count).Append(",\"blobs\":[");
+                    // The returned cursor is the number of blobs received so far; the caller passes
+                    // it back as "since" to get only newer blobs.
+                    builder.Append("{\"cursor\":").Append(lanBlobsDropped + count).Append(",\"blobs\":[");
                     for (int i = start; i < count; i++)
                     {
                         if (i > start) builder.Append(',');
@@ -1236,6 +1243,17 @@ internal static class Launcher
         if (route == "/lan/rooms")
         {
             WriteJson(stream, LanRoomsJson());
+            return;
+        }
+        // Only this launcher's page may announce or send: a page of another site, in any browser on
+        // the machine, carries its own Origin, and one that reaches 127.0.0.1 through a rebound DNS
+        // name carries its own Host.
+        string host, origin;
+        if (request.Method == "POST" &&
+            (!request.Headers.TryGetValue("Host", out host) || !host.StartsWith("127.0.0.1:", StringComparison.Ordinal) ||
+             (request.Headers.TryGetValue("Origin", out origin) && origin != "http://" + host)))
+        {
+            WriteResponse(stream, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Forbidden"));
             return;
         }
         if (route == "/lan/announce" && request.Method == "POST")

@@ -66,10 +66,12 @@ function makeNamespaces() {
   };
 }
 
-// An HTTP request made from inside a namespace, where its launcher's loopback server is.
-function nsRequest(ns, url, body) {
+// An HTTP request made from inside a namespace, where its launcher's loopback server is; with an origin,
+// as a page of that origin would make it.
+function nsRequest(ns, url, body, origin) {
   const args = ['netns', 'exec', ns, 'curl', '-sf', url];
   if (body) args.push('-d', JSON.stringify(body));
+  if (origin) args.push('-H', 'Origin: ' + origin);
   return JSON.parse(execFileSync('ip', args, { encoding: 'utf8' }));
 }
 

@@ -1,6 +1,7 @@
 // The launcher's own jobs: unpack and serve the page, hand the browser off, and the UDP LAN service.
 const { test } = require('node:test');
 const assert = require('node:assert');
+const { execFileSync } = require('node:child_process');
 const fs = require('node:fs');
 const path = require('node:path');
 const { sleep, waitFor, startLauncher, makeNamespaces, nsRequest } = require('./helpers');
@@ -57,7 +58,10 @@ test('two launchers on a LAN find a room and carry messages', async t => {
   const rooms = await waitFor('the room on B', () => nsRequest(ns.b, b.url + '/lan/rooms').rooms[0]);
   assert.deepStrictEqual([rooms.id, rooms.name, rooms.ip, rooms.port], ['r1', '房间', '10.231.0.1', 45455]);
 
-  nsRequest(ns.b, b.url + '/lan/send', { ip: '10.231.0.1', port: 45455, data: { type: 'join', room: 'r1' } });
+  // Only the launcher's own page may send: a page of another site, in any browser here, is refused.
+  const join = { ip: '10.231.0.1', port: 45455, data: { type: 'join', room: 'r1' } };
+  assert.throws(() => nsRequest(ns.b, b.url + '/lan/send', join, 'http://example.com'));
+  nsRequest(ns.b, b.url + '/lan/send', join);
   const inbox = await waitFor('the message on A', () => {
     const reply = nsRequest(ns.a, a.url + '/lan/inbox?since=0&wait=2000');
     return reply.blobs.length && reply;
@@ -65,6 +69,29 @@ test('two launchers on a LAN find a room and carry messages', async t => {
   assert.deepStrictEqual(inbox.blobs, [{ ip: '10.231.0.2', port: 45455, data: { type: 'join', room: 'r1' } }]);
   // The returned cursor asks only for what came after it.
   assert.deepStrictEqual(nsRequest(ns.a, a.url + '/lan/inbox?since=' + inbox.cursor).blobs, []);
+
+  // A long game: at 2000 messages the inbox drops its oldest 1000, and a cursor from before still gets
+  // the message that came after it.
+  const fromB = (count, data) => execFileSync('ip', ['netns', 'exec', ns.b, 'bash', '-c', `for i in $(seq ${count}); do
+    printf 'YJS\\t%s' '${data}' > /dev/udp/10.231.0.1/45455; [ $((i % 50)) != 0 ] || sleep 0.02; done`]);
+  let cursor;
+  while ((cursor = nsRequest(ns.a, a.url + '/lan/inbox?since=100000').cursor) < 2000) {
+    fromB(2000 - cursor, '{}');
+    await sleep(300);
+  }
+  fromB(1, '{"type":"last"}');
+  assert.deepStrictEqual(nsRequest(ns.a, a.url + '/lan/inbox?wait=3000&since=' + cursor).blobs.map(blob => blob.data),
+    [{ type: 'last' }]);
+
+  // With rooms on both sides, each answers the other's broadcasts but not its answers.
+  nsRequest(ns.b, b.url + '/lan/announce', { room: { id: 'r2', name: '乙' } });
+  await waitFor('the room on A', () => nsRequest(ns.a, a.url + '/lan/rooms').rooms[0]);
+  const received = () => JSON.parse(execFileSync('ip', ['-n', ns.a, '-s', '-j', 'link', 'show', ns.a + 'v'],
+    { encoding: 'utf8' }))[0].stats64.rx.packets;
+  const before = received();
+  await sleep(3000);
+  assert.ok(received() - before < 20, 'packets in 3 s: ' + (received() - before));
+  nsRequest(ns.b, b.url + '/lan/announce', { stop: true });
 
   nsRequest(ns.a, a.url + '/lan/announce', { stop: true });
   await waitFor('the room to go', () => nsRequest(ns.b, b.url + '/lan/rooms').rooms.length === 0, 15000);
