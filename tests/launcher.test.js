@@ -90,7 +90,8 @@ test('two launchers on a LAN find a room and carry messages', async t => {
     { encoding: 'utf8' }))[0].stats64.rx.packets;
   const before = received();
   await sleep(3000);
-  assert.ok(received() - before < 20, 'packets in 3 s: ' + (received() - before));
+  const packets = received() - before;
+  assert.ok(packets < 20, 'packets in 3 s: ' + packets);
   nsRequest(ns.b, b.url + '/lan/announce', { stop: true });
 
   nsRequest(ns.a, a.url + '/lan/announce', { stop: true });
