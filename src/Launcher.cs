@@ -191,11 +191,10 @@ internal static class Launcher
                     return;
                 }
 
-                string path = request.Path;
                 string decoded;
                 // A malformed percent escape makes the path empty, which is then served as
                 // index.html.
-                try { decoded = Uri.UnescapeDataString(path.TrimStart('/')); }
+                try { decoded = Uri.UnescapeDataString(request.Path.TrimStart('/')); }
                 catch { decoded = string.Empty; }
 
                 if (decoded.Length == 0)
@@ -489,8 +488,7 @@ internal static class Launcher
 
     private static Browser Known(string name, string path)
     {
-        string processName = Path.GetFileNameWithoutExtension(path);
-        return new Browser { Name = name, Path = path, ProcessName = processName };
+        return new Browser { Name = name, Path = path, ProcessName = Path.GetFileNameWithoutExtension(path) };
     }
 
     /* App mode runs a Chromium browser without its tabs, address bar or toolbar,
